@@ -1,0 +1,9 @@
+namespace RaidPlayer.Pages;
+
+public enum CatalogKind
+{
+    Movies,
+    Series,
+    Kids,
+    Adults,
+}
