@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -245,4 +246,151 @@ public class PinStateResponse : Envelope
     [JsonPropertyName("has_pin")] public bool HasPin { get; set; }
     [JsonPropertyName("has_user_pin")] public bool HasUserPin { get; set; }
     [JsonPropertyName("is_user")] public bool IsUser { get; set; }
+}
+
+/// <summary>Sobre común de toda respuesta del panel: ok y, si falla, el motivo.</summary>
+public class Envelope
+{
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
+    [JsonPropertyName("error")] public string? Error { get; set; }
+}
+
+/// <summary>Resultado de una llamada: el valor si salió bien, o el error y el estado HTTP (0 = sin conexión).</summary>
+public class Result<T>
+{
+    public bool Ok { get; private init; }
+    public T Value { get; private init; } = default!;
+    public string? Error { get; private init; }
+    public int Status { get; private init; }
+
+    public static Result<T> Good(T value) => new() { Ok = true, Value = value, Status = 200 };
+    public static Result<T> Bad(string error, int status) => new() { Error = error, Status = status };
+}
+
+public class LoginResponse : Envelope
+{
+    [JsonPropertyName("token")] public string? Token { get; set; }
+    [JsonPropertyName("user")] public LoginUser? User { get; set; }
+}
+
+public class LoginUser
+{
+    [JsonPropertyName("username")] public string? Username { get; set; }
+    [JsonPropertyName("exp_date")] public long ExpDate { get; set; }
+}
+
+/// <summary>Lo que la app necesita al entrar con sesión: marca, diseño, conteos y secciones.</summary>
+public class BootstrapResponse : Envelope
+{
+    [JsonPropertyName("branding")] public Branding? Branding { get; set; }
+    [JsonPropertyName("ui")] public UiConfig? Ui { get; set; }
+    [JsonPropertyName("catalog")] public CatalogTotals? Catalog { get; set; }
+    [JsonPropertyName("sections")] public List<Section>? Sections { get; set; }
+}
+
+public class CatalogTotals
+{
+    [JsonPropertyName("live")] public int Live { get; set; }
+    [JsonPropertyName("movies")] public int Movies { get; set; }
+    [JsonPropertyName("series")] public int Series { get; set; }
+}
+
+/// <summary>Una entrada del menú: type es la clave de Icons; protected pide el PIN.</summary>
+public class Section
+{
+    [JsonPropertyName("slug")] public string Slug { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("type")] public string Type { get; set; } = "";
+    [JsonPropertyName("protected")] public bool Protected { get; set; }
+}
+
+public class LiveCategory
+{
+    [JsonPropertyName("category")] public string? Category { get; set; }
+    [JsonPropertyName("channels")] public List<Item> Channels { get; set; } = new();
+}
+
+/// <summary>Una sola forma para filas (layout=categories), grupos (layout=groups) y páginas.</summary>
+public class CatalogResponse : Envelope
+{
+    [JsonPropertyName("rows")] public List<CatalogRow> Rows { get; set; } = new();
+    [JsonPropertyName("groups")] public List<CatalogGroup> Groups { get; set; } = new();
+    [JsonPropertyName("items")] public List<Item> Items { get; set; } = new();
+    [JsonPropertyName("total")] public int Total { get; set; }
+    [JsonPropertyName("has_more")] public bool HasMore { get; set; }
+}
+
+public class CatalogRow
+{
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("group")] public string? Group { get; set; }
+    [JsonPropertyName("count")] public int Count { get; set; }
+    [JsonPropertyName("items")] public List<Item> Items { get; set; } = new();
+}
+
+public class CatalogGroup
+{
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("count")] public int Count { get; set; }
+}
+
+public class SearchResponse : Envelope
+{
+    [JsonPropertyName("items")] public List<Item> Items { get; set; } = new();
+}
+
+public class SpotlightResponse : Envelope
+{
+    [JsonPropertyName("cards")] public List<SpotlightCard>? Cards { get; set; }
+}
+
+/// <summary>Tarjeta de vitrina; action: section | detail | play.</summary>
+public class SpotlightCard
+{
+    [JsonPropertyName("title")] public string? Title { get; set; }
+    [JsonPropertyName("subtitle")] public string? Subtitle { get; set; }
+    [JsonPropertyName("badge")] public string? Badge { get; set; }
+    [JsonPropertyName("background")] public string? Background { get; set; }
+    [JsonPropertyName("logo")] public string? Logo { get; set; }
+    [JsonPropertyName("button")] public string? Button { get; set; }
+    [JsonPropertyName("action")] public string? Action { get; set; }
+    [JsonPropertyName("target")] public SpotlightTarget? Target { get; set; }
+    [JsonPropertyName("row")] public List<Item>? Row { get; set; }
+    [JsonPropertyName("error")] public string? Error { get; set; }
+}
+
+public class SpotlightTarget
+{
+    [JsonPropertyName("slug")] public string? Slug { get; set; }
+    [JsonPropertyName("id")] public int Id { get; set; }
+    [JsonPropertyName("kind")] public string? Kind { get; set; }
+    [JsonPropertyName("ext")] public string? Ext { get; set; }
+}
+
+/// <summary>Un programa de la guía; inicio y fin como texto ("21:00").</summary>
+public class EpgEntry
+{
+    [JsonPropertyName("title")] public string? Title { get; set; }
+    [JsonPropertyName("start")] public string? Start { get; set; }
+    [JsonPropertyName("end")] public string? End { get; set; }
+}
+
+public class Episode : Item
+{
+    [JsonPropertyName("episode_num")] public int EpisodeNum { get; set; }
+}
+
+public class PlayResponse : Envelope
+{
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+}
+
+public class PinResponse : Envelope { }
+
+public class WinUpdateResponse : Envelope
+{
+    [JsonPropertyName("version")] public string? Version { get; set; }
+    [JsonPropertyName("url")] public string? Url { get; set; }
+    [JsonPropertyName("notes")] public string? Notes { get; set; }
+    [JsonPropertyName("mandatory")] public bool Mandatory { get; set; }
 }

@@ -71,7 +71,7 @@ public partial class HomePage : Page
     /// <summary>Pide las filas de un formato y mete las primeras en la pantalla.</summary>
     private async Task AgregarFilas(bool movies, string etiqueta, List<string> fallos)
     {
-        var r = await Repo.VodRows(movies, limit: AppState.Ui.VodRowItems);
+        var r = await Repo.VodRows(movies, rowItems: AppState.Ui.VodRowItems);
         if (!r.Ok)
         {
             fallos.Add($"{etiqueta}: {r.Error}");

@@ -23,7 +23,7 @@ public partial class LivePage : Page
 
     private readonly DispatcherTimer _epgDebounce = new() {Interval = System.TimeSpan.FromMilliseconds(350)};
 
-    public LivePage(string slug, string nombre, bool eventos)
+    public LivePage(string slug, string nombre, bool eventos = false)
     {
         InitializeComponent();
         _slug = slug;

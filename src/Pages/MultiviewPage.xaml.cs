@@ -112,7 +112,7 @@ namespace RaidPlayer.Pages
             celda.Video.MediaPlayer = celda.Pc.Player;
             celda.Canal = it;
             celda.Etiqueta.Text = it.Title;
-            celda.Pc.Open(r.Value.Url);
+            celda.Pc.Open(r.Value.Url, true);
             // Si mientras tanto se activó otro cuadro, este queda en silencio: solo suena el activo.
             celda.Pc.Player.Mute = (_celdas.IndexOf(celda) != _activa);
         }

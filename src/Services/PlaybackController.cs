@@ -1,5 +1,5 @@
 using LibVLCSharp.Shared;
-using RaidPlayer.Core.Store;
+using static RaidPlayer.Core.Store;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -1,5 +1,5 @@
 using RaidPlayer.Core;
-using RaidPlayer.Core.Store;
+using static RaidPlayer.Core.Store;
 using RaidPlayer.Data;
 using System;
 using System.Diagnostics;

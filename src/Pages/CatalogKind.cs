@@ -1,9 +1,0 @@
-namespace RaidPlayer.Pages;
-
-public enum CatalogKind
-{
-    Movies,
-    Series,
-    Kids,
-    Adults,
-}
