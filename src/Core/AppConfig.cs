@@ -9,8 +9,8 @@ public static class AppConfig
     /// </summary>
     public const string BaseUrlEnc = "OkBFFBd/QwVJBFwcYARAFQAeBhkzRFhL";
 
-    /// <summary>La URL base ya descifrada.</summary>
-    public static string BaseUrl => Crypto.Deobf(BaseUrlEnc);
+    /// <summary>La URL base ya descifrada, salvo que RAIDPLAYER_PANEL_URL apunte a otro panel.</summary>
+    public static string BaseUrl => Environment.GetEnvironmentVariable("RAIDPLAYER_PANEL_URL") is { Length: > 0 } url ? url : Crypto.Deobf(BaseUrlEnc);
 
     /// <summary>
     /// El código de acceso (el "tenant" del panel): en claro en TenantCodePlain o cifrado en
