@@ -6,6 +6,7 @@ using System.Windows.Shapes;
 using RaidPlayer.Core;
 using RaidPlayer.Data;
 using RaidPlayer.Pages;
+using RaidPlayer.Services;
 
 namespace RaidPlayer.Views;
 
@@ -20,6 +21,8 @@ public partial class MainWindow : Window
     private PlayerView? _player;
     private PlayerWindow? _mini;
     private WindowState _estadoPrevio;
+    private Section? _pendiente;      // la sección protegida que espera el PIN
+    private bool _dentro;             // con sesión y el menú listo
 
     public MainWindow()
     {
@@ -32,11 +35,107 @@ public partial class MainWindow : Window
     {
         Store.Load();
         var error = await AppState.Refresh();
-        if (error != null) MarcarPanel(false, error);
+        MarcarPanel(error == null, error);
         Theme.Apply();
-        ArmarMenu();
-        Abrir(new HomePage());
+        PintarMarca();
+        if (Store.IsLoggedIn) await Entrar(); else MostrarLogin();
     }
+
+    /// <summary>Nombre, logo, bienvenida y fondo de la marca.</summary>
+    private async void PintarMarca()
+    {
+        var b = AppState.Branding;
+        Title = Marca.Text = b.AppName;
+        LoginBienvenida.Text = b.Welcome;
+        Pic.Set(LoginLogo, b.Logo, 480);
+        LoginCapa.Fill = new SolidColorBrush(Theme.Parse(b.BgOverlay, "#070b0a"));
+        LoginCapa.Opacity = Math.Clamp(b.BgOpacity, 0, 100) / 100.0;
+        if (await Pic.LoadAsync(b.Background) is { } fondo)
+            VistaLogin.Background = new ImageBrush(fondo) { Stretch = Stretch.UniformToFill };
+    }
+
+    // ---- Sesión ----------------------------------------------------------------
+
+    private void MostrarLogin()
+    {
+        LoginCodigo.Text = string.IsNullOrEmpty(Store.Session.TenantCode) ? AppConfig.TenantCode : Store.Session.TenantCode;
+        LoginError.Text = "";
+        VistaLogin.Visibility = Visibility.Visible;
+        LoginUsuario.Focus();
+    }
+
+    private async void Entrar_Click(object sender, RoutedEventArgs e)
+    {
+        string usuario = LoginUsuario.Text.Trim(), clave = LoginClave.Password, codigo = LoginCodigo.Text.Trim();
+        if (usuario == "" || clave == "" || codigo == "")
+        {
+            LoginError.Text = "Escribe el usuario, la contraseña y el código de acceso.";
+            return;
+        }
+        BtnEntrar.IsEnabled = false;
+        var r = await Repo.Login(usuario, clave, codigo);
+        BtnEntrar.IsEnabled = true;
+        if (!r.Ok) { LoginError.Text = r.Error; return; }
+        // Sin "Recordar sesión" la sesión vale solo hasta cerrar la app.
+        if (LoginRecordar.IsChecked != true) Store.ForgetOnDisk();
+        LoginClave.Clear();
+        VistaLogin.Visibility = Visibility.Collapsed;
+        await Entrar();
+    }
+
+    /// <summary>Con sesión: comprueba la suscripción y abre la app.</summary>
+    private async Task Entrar()
+    {
+        var s = await Repo.SessionCheck();
+        // Sesión caducada en el panel: se olvida y se vuelve a empezar sin ella, hasta el login.
+        if (s.Status == 401) { Store.ClearSession(); await Arrancar(); return; }
+        bool alcanzable = s.Ok && s.Value.Reachable;
+        if (alcanzable && !s.Value.Active)
+        {
+            VencidaTitulo.Text = Primero(s.Value.ExpiredTitle, AppState.Branding.ExpiredTitle, "Suscripción vencida");
+            VencidaTexto.Text = Primero(s.Value.ExpiredMessage, AppState.Branding.ExpiredMessage,
+                "Tu suscripción ha vencido. Contacta con tu proveedor para renovarla.");
+            VistaVencida.Visibility = Visibility.Visible;
+            return;
+        }
+        if (alcanzable)
+        {
+            Store.UpdateExpDate(s.Value.ExpDate ?? 0);
+            var avisar = s.Value.ExpiryWarnDays > 0 ? s.Value.ExpiryWarnDays : AppState.Branding.ExpiryWarnDays;
+            if (AppState.DaysLeft is { } dias && dias <= avisar)
+                MessageBox.Show(this, Primero(s.Value.ExpiryWarnMessage, $"Tu suscripción vence en {dias} días."),
+                    Primero(s.Value.ExpiryWarnTitle, "Tu suscripción vence pronto"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        var error = await AppState.Refresh();
+        Theme.Apply();
+        PintarMarca();
+        ArmarMenu();
+        _dentro = true;
+        if (!alcanzable) MarcarPanel(false, Primero(AppState.Branding.OfflineMessage, s.Error, "No se pudo comprobar la suscripción."));
+        else if (error != null) MarcarPanel(false, error);
+        _ = Repo.DeviceRegister();
+        var ultima = AppState.Sections.FirstOrDefault(x => x.Slug == Store.Settings.LastSection);
+        if (ultima != null) AbrirSeccion(ultima); else Abrir(new HomePage());
+        await UpdateService.CheckAsync(this);
+    }
+
+    private void Salir_Click(object sender, RoutedEventArgs e) => Salir();
+
+    private void Salir()
+    {
+        Store.ClearSession();
+        AppState.PinUnlocked = false;
+        _dentro = false;
+        Terminar();
+        CerrarMini();
+        Menu.Children.Clear();
+        Contenido.Content = null;
+        VistaVencida.Visibility = VistaPin.Visibility = Visibility.Collapsed;
+        MostrarLogin();
+    }
+
+    private static string Primero(params string?[] textos) => textos.First(t => !string.IsNullOrWhiteSpace(t))!;
 
     // ---- Navegación ----------------------------------------------------------
 
@@ -60,12 +159,44 @@ public partial class MainWindow : Window
     private void ArmarMenu()
     {
         Menu.Children.Clear();
-        Marca.Text = AppState.Branding.AppName;
         AgregarMenu("home", "Inicio", () => Abrir(new HomePage()));
-        foreach (var s in AppState.Sections) AgregarMenu(s.Type, s.Name, () => Abrir(PaginaDe(s)));
+        foreach (var s in AppState.Sections) AgregarMenu(s.Type, s.Name, () => AbrirSeccion(s));
         AgregarMenu("search", "Buscar", () => Abrir(new SearchPage()));
         AgregarMenu("multiview", "Multipantalla", () => Abrir(new MultiviewPage()));
         AgregarMenu("settings", "Ajustes", () => Abrir(new SettingsPage()));
+        AgregarMenu("logout", "Salir", Salir);
+    }
+
+    /// <summary>Abre una sección del panel y la recuerda; una protegida pide antes el PIN.</summary>
+    private void AbrirSeccion(Section s)
+    {
+        if (s.Protected && AppState.Branding.HasPin && !AppState.PinUnlocked)
+        {
+            _pendiente = s;
+            PinCaja.Clear();
+            PinError.Text = "";
+            VistaPin.Visibility = Visibility.Visible;
+            PinCaja.Focus();
+            return;
+        }
+        Store.Settings.LastSection = s.Slug;
+        Store.SaveSettings();
+        Abrir(PaginaDe(s));
+    }
+
+    private async void PinAbrir_Click(object sender, RoutedEventArgs e)
+    {
+        var r = await Repo.VerifyPin(PinCaja.Password);
+        if (!r.Ok) { PinError.Text = r.Error; return; }
+        AppState.PinUnlocked = true;
+        VistaPin.Visibility = Visibility.Collapsed;
+        if (_pendiente != null) AbrirSeccion(_pendiente);
+    }
+
+    private void PinCancelar_Click(object sender, RoutedEventArgs e)
+    {
+        VistaPin.Visibility = Visibility.Collapsed;
+        if (Contenido.Content is null) Abrir(new HomePage());
     }
 
     private void AgregarMenu(string icono, string texto, Action accion)
@@ -166,7 +297,7 @@ public partial class MainWindow : Window
     private async void Teclas(object sender, KeyEventArgs e)
     {
         if (_player != null) { e.Handled = await _player.Teclas(e); return; }
-        if (Keyboard.Modifiers != ModifierKeys.Control) return;
+        if (!_dentro || Keyboard.Modifiers != ModifierKeys.Control) return;
         if (e.Key == Key.K) { Abrir(new SearchPage()); e.Handled = true; }
         else if (e.Key == Key.M) { Abrir(new MultiviewPage()); e.Handled = true; }
     }
