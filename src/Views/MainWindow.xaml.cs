@@ -274,7 +274,8 @@ public partial class MainWindow : Window
     public void AnclarMini(string url, bool live, string titulo, long posMs = 0)
     {
         if (!AppState.MiniPlayerAllowed) return;
-        CerrarMini();
+        // Si lo pide el propio mini (Mini o Ctrl+D dentro de él), es él quien se cierra después.
+        if (_mini is { IsActive: false }) CerrarMini();
         var area = SystemParameters.WorkArea;
         _mini = new PlayerWindow(url, live, titulo, posMs)
         {
