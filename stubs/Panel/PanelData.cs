@@ -50,6 +50,9 @@ public class Tenant
     public IEnumerable<Entry> Vod(bool movies) => (movies ? Movies : Series).Where(e => e.Audience != "adults");
 
     public IEnumerable<Entry> Channels => Live.Concat(Events).SelectMany(c => c.Channels);
+
+    /// <summary>Every channel and every title outside the adults section.</summary>
+    public IEnumerable<Entry> Catalogue => Channels.Concat(Vod(true)).Concat(Vod(false));
 }
 
 public class SectionData

@@ -167,7 +167,7 @@ public static class PanelServer
             app.MapGet("/title", Auth((c, t, u) =>
             {
                 var series = Q(c, "type") == "series";
-                var e = (series ? t.Series : t.Movies).FirstOrDefault(x => x.Id == QInt(c, "id", 0));
+                var e = Find(t, series ? "series" : "movie", QInt(c, "id", 0));
                 if (e is null) return Refuse(404, "Ese título ya no está en el catálogo.");
                 var title = Card(e);
                 title["overview"] = e.Overview;
@@ -188,7 +188,7 @@ public static class PanelServer
                     "live" => t.Channels,
                     "vod" => t.Vod(true),
                     "series" => t.Vod(false),
-                    _ => t.Channels.Concat(t.Vod(true)).Concat(t.Vod(false)),
+                    _ => t.Catalogue,
                 };
                 return Reply(new { ok = true, items = pool.Where(e => q != "" && e.Title.Contains(q, StringComparison.OrdinalIgnoreCase)).Select(Card) });
             }));
@@ -201,7 +201,7 @@ public static class PanelServer
                 {
                     title = card.Title, subtitle = card.Subtitle, badge = card.Badge, background = card.Background,
                     logo = card.Logo, button = card.Button, action = card.Action, target = card.Target,
-                    row = card.RowCategory is null ? null : t.Channels.Concat(t.Vod(true)).Concat(t.Vod(false)).Where(e => e.Category == card.RowCategory).Select(Card),
+                    row = card.RowCategory is null ? null : t.Catalogue.Where(e => e.Category == card.RowCategory).Select(Card),
                     error = CardError(t, card),
                 }) });
             }));
