@@ -27,6 +27,7 @@ public partial class HomePage : Page
     private async Task Cargar()
     {
         var fallos = new List<string>();
+        _filas.Clear();   // "← Atrás" vuelve a esta misma página y Loaded corre otra vez
 
         // ① En vivo primero.
         var live = await Repo.Live("tv_live");

@@ -156,6 +156,7 @@ public partial class LivePage : Page
         Clasico.Visibility = Visibility.Collapsed;
         Mosaico.Visibility = Visibility.Visible;
 
+        Chips.Items.Clear();   // al volver con "← Atrás" se pinta de nuevo
         bool primero = true;
         foreach (var cat in _cats)
         {

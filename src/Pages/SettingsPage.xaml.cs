@@ -27,6 +27,7 @@ public partial class SettingsPage : Page
         ChkSkip.IsChecked = s.SkipIntro;
         ChkPos.IsChecked = s.RememberPosition;
         ChkMini.IsChecked = s.MiniPlayer;
+        ChkVentana.IsChecked = s.ChannelInOwnWindow;
 
         Usuario.Text = "Usuario " + (Store.Session.Username ?? "—");
         Vence.Text = AppState.Expiry is { } d ? "Vence el " + d.ToString("d 'de' MMMM 'de' yyyy") : "Sin fecha de vencimiento informada";
@@ -127,6 +128,7 @@ public partial class SettingsPage : Page
         s.SkipIntro = ChkSkip.IsChecked == true;
         s.RememberPosition = ChkPos.IsChecked == true;
         s.MiniPlayer = ChkMini.IsChecked == true;
+        s.ChannelInOwnWindow = ChkVentana.IsChecked == true;
         // Every checkbox is written on each click, not only the one that fired.
         Store.SaveSettings();
 

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Navigation;
 using System.Windows.Shapes;
 using RaidPlayer.Core;
 using RaidPlayer.Data;
@@ -76,11 +77,11 @@ public partial class MainWindow : Window
         var r = await Repo.Login(usuario, clave, codigo);
         BtnEntrar.IsEnabled = true;
         if (!r.Ok) { LoginError.Text = r.Error; return; }
-        // Sin "Recordar sesión" la sesión vale solo hasta cerrar la app.
-        if (LoginRecordar.IsChecked != true) Store.ForgetOnDisk();
         LoginClave.Clear();
         VistaLogin.Visibility = Visibility.Collapsed;
         await Entrar();
+        // Sin "Recordar sesión" la sesión vale solo hasta cerrar la app (Entrar la vuelve a escribir).
+        if (LoginRecordar.IsChecked != true) Store.ForgetOnDisk();
     }
 
     /// <summary>Con sesión: comprueba la suscripción y abre la app.</summary>
@@ -112,27 +113,34 @@ public partial class MainWindow : Window
         PintarMarca();
         ArmarMenu();
         _dentro = true;
-        if (!alcanzable) MarcarPanel(false, Primero(AppState.Branding.OfflineMessage, s.Error, "No se pudo comprobar la suscripción."));
-        else if (error != null) MarcarPanel(false, error);
+        if (error != null) MarcarPanel(false, error);
         _ = Repo.DeviceRegister();
         var ultima = AppState.Sections.FirstOrDefault(x => x.Slug == Store.Settings.LastSection);
         if (ultima != null) AbrirSeccion(ultima); else Abrir(new HomePage());
+        // Las páginas escriben en MarcarPanel al cargar: el aviso sin conexión va en un cuadro, como el del vencimiento.
+        if (!alcanzable)
+            MessageBox.Show(this, Primero(AppState.Branding.OfflineMessage, s.Error, "No se pudo comprobar la suscripción."),
+                "Panel sin respuesta", MessageBoxButton.OK, MessageBoxImage.Warning);
         await UpdateService.CheckAsync(this);
     }
 
     private void Salir_Click(object sender, RoutedEventArgs e) => Salir();
 
-    private void Salir()
+    private async void Salir()
     {
         Store.ClearSession();
         AppState.PinUnlocked = false;
         _dentro = false;
         Terminar();
         CerrarMini();
+        // Los canales abiertos en su propia ventana también se cierran.
+        foreach (var w in Application.Current.Windows.OfType<PlayerWindow>().ToList()) w.Close();
         Menu.Children.Clear();
         Contenido.Content = null;
+        // Sin historial de la sesión anterior para "← Atrás".
+        Contenido.Navigated += SinHistorial;
         VistaVencida.Visibility = VistaPin.Visibility = Visibility.Collapsed;
-        MostrarLogin();
+        await Arrancar();
     }
 
     private static string Primero(params string?[] textos) => textos.First(t => !string.IsNullOrWhiteSpace(t))!;
@@ -144,6 +152,17 @@ public partial class MainWindow : Window
     public void Volver()
     {
         if (Contenido.CanGoBack) Contenido.GoBack();
+    }
+
+    /// <summary>
+    /// Navigate es asíncrono: el historial se borra cuando la primera página después de Salir ya está
+    /// en el Frame, con la página que había al salir ya anotada en él.
+    /// </summary>
+    private void SinHistorial(object sender, NavigationEventArgs e)
+    {
+        if (e.Content is null) return;
+        Contenido.Navigated -= SinHistorial;
+        while (Contenido.CanGoBack) Contenido.RemoveBackEntry();
     }
 
     /// <summary>El estado del panel, abajo del menú: verde si respondió, rojo con el motivo si no.</summary>
@@ -273,7 +292,7 @@ public partial class MainWindow : Window
     /// <summary>El mini reproductor: una ventana pequeña siempre encima que sigue el mismo stream.</summary>
     public void AnclarMini(string url, bool live, string titulo, long posMs = 0)
     {
-        if (!AppState.MiniPlayerAllowed) return;
+        if (!AppState.MiniPlayerAllowed || string.IsNullOrEmpty(url)) return;
         // Si lo pide el propio mini (Mini o Ctrl+D dentro de él), es él quien se cierra después.
         if (_mini is { IsActive: false }) CerrarMini();
         var area = SystemParameters.WorkArea;
