@@ -1,6 +1,7 @@
 // Stand-in for the provider's panel: the HTTP server that RAID Player talks to, which can't be had here.
-// It follows shared/panel-api.md and computes every reply from its data file, panel.json; sessions,
-// the lines' own PINs, device registrations and stream errors live in memory only.
+// It answers the calls of src/Data/Repo.cs with the shapes of the models in src/Data/ApiClient.cs and
+// computes every reply from its data file, panel.json; sessions, the lines' own PINs, device
+// registrations and stream errors live in memory only.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -118,7 +119,7 @@ public static class PanelServer
                 if (t is null) return Refuse(403, "El código de acceso no es válido.");
                 var u = t.Users.FirstOrDefault(x => x.Username == Str(b, "username") && x.Password == Str(b, "password"));
                 if (u is null) return Refuse(401, "Usuario o contraseña incorrectos.");
-                if (!Active(u)) return Refuse(403, Expired(t));
+                // An expired account gets its token too: session-check tells it is not active, and Auth refuses the rest.
                 var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
                 _tokens[token] = (t, u);
                 return Reply(new { ok = true, token, user = new { username = u.Username, exp_date = u.ExpDate } });

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RaidPlayer.Tests;
 
-/// <summary>One short test a job (shared/jobs.md), through Repo, AppState and Store as the pages call them.</summary>
+/// <summary>One short test for each job of the program, through Repo, AppState and Store as the pages call them.</summary>
 [Collection("panel")]
 public class JobTests
 {
