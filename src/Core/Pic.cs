@@ -28,6 +28,8 @@ public static class Pic
     // (NO HashSet a secas): varias tareas pueden llamar a Set a la vez y escribir
     // aquí en hilos distintos sería carrera de datos.
     private static readonly ConcurrentDictionary<string, byte> Fallidas = new();
+    // Última URL pedida para cada Image (directa o por Source); "" si se vació.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Image, string> Pedidas = new();
 
     public static readonly DependencyProperty SourceProperty =
         DependencyProperty.RegisterAttached("Source", typeof(string), typeof(Pic),
@@ -58,6 +60,7 @@ public static class Pic
         // The old picture is cleared first so a recycled Image never shows a stale one while
         // loading.
         target.Source = null;
+        Pedidas.AddOrUpdate(target, url ?? "");
         if (string.IsNullOrWhiteSpace(url)) return;
         var requested = url;
         _ = Cargar(target, requested, decodeWidth);
@@ -67,9 +70,9 @@ public static class Pic
     {
         var source = await LoadAsync(url, decodeWidth);
         if (source is null) return;
-        // If Source has changed since the load began, the late result is dropped so the newer
-        // picture is not overwritten.
-        if (GetSource(target) is { } actual && actual != url) return;
+        // If another URL was asked for this Image (or it was cleared) since the load began, the
+        // late result is dropped so the newer picture is not overwritten.
+        if (Pedidas.TryGetValue(target, out var actual) && actual != url) return;
         target.Source = source;
     }
 

@@ -104,7 +104,8 @@ namespace RaidPlayer.Pages
         /// <summary>Baixa un bloc de la pàgina actual i l'afegeix a la graella.</summary>
         async Task CargarPagina(bool reinicia)
         {
-            // Only one request at a time. Calls made in the meantime are dropped, not queued.
+            // Only one request at a time. Calls made in the meantime are dropped, not queued; a group
+            // or order picked meanwhile is loaded once the request in flight returns.
             if (_cargando) return;
             _cargando = true;
 
@@ -116,12 +117,15 @@ namespace RaidPlayer.Pages
             }
             Mas.Visibility = Visibility.Collapsed;
 
-            var r = await Repo.VodPage(EsPelicula, _grupo, _pagina, _orden);
+            string grupo = _grupo, orden = _orden;
+            var r = await Repo.VodPage(EsPelicula, grupo, _pagina, orden);
             // The flag is cleared before the result is checked, so a failure does not block later
             // loads.
             _cargando = false;
+            if (grupo != _grupo || orden != _orden) { await CargarPagina(reinicia: true); return; }
 
-            if (!r.Ok) { Fallo(r.Error); return; }
+            // A failed next page is asked for again on the next scroll.
+            if (!r.Ok) { if (!reinicia) _pagina--; Fallo(r.Error); return; }
 
             _todos.AddRange(r.Value.Items);
             _hayMas = r.Value.HasMore;
@@ -167,8 +171,8 @@ namespace RaidPlayer.Pages
             if (EsPlano || !_hayMas || _cargando) return;
             // Loads the next page once the view is within 400 px of the bottom.
             if (Scroll.VerticalOffset < Scroll.ScrollableHeight - 400) return;
-            // The page number is bumped before the request and is not rolled back if the request
-            // fails.
+            // The page number is bumped before the request; CargarPagina rolls it back if the
+            // request fails.
             _pagina++;
             Mas.Visibility = Visibility.Visible;
             await CargarPagina(reinicia: false);

@@ -101,7 +101,10 @@ namespace RaidPlayer.Pages
             // The target pane is taken before the await, so the channel lands where the user
             // clicked even if another pane is activated meanwhile.
             var celda = _celdas[_activa];
+            var turno = ++celda.Turno;
             var r = await Repo.Play("live", it.Id);
+            // Apagar, or a later request for this pane, has moved its turn on: this reply is stale.
+            if (turno != celda.Turno) return;
             if (!r.Ok) { MessageBox.Show("No se pudo abrir el canal: " + r.Error); return; }
             // The old controller is disposed only after the new URL is obtained, so a failed
             // request leaves the current channel playing.
@@ -142,14 +145,15 @@ namespace RaidPlayer.Pages
                 c.Pc?.Dispose();
                 c.Pc = null;
                 c.Canal = null;
+                c.Turno++;
                 // The label goes back to its placeholder: pane index 2 shows "Cuadro 3".
                 c.Etiqueta.Text = "Cuadro " + (_celdas.IndexOf(c) + 1);
             }
         }
 
         /// <summary>Envoltorio de un cuadro: su marco (borde de selección), su <c>VideoView</c>,
-        /// su etiqueta, la insignia «AUDIO», el <c>PlaybackController</c> que reproduce en él
-        /// y el canal puesto.</summary>
+        /// su etiqueta, la insignia «AUDIO», el <c>PlaybackController</c> que reproduce en él,
+        /// el canal puesto y el turno de su última petición.</summary>
         private class Celda
         {
             public Border Marco, Sonido;
@@ -157,6 +161,7 @@ namespace RaidPlayer.Pages
             public TextBlock Etiqueta;
             public PlaybackController Pc;
             public Item Canal;
+            public int Turno;
         }
     }
 }

@@ -191,7 +191,8 @@ public partial class SettingsPage : Page
     private async void Actualizar_Click(object sender, RoutedEventArgs e)
     {
         var r = await Repo.WinUpdate();
-        if (!r.Ok || string.IsNullOrWhiteSpace(r.Value!.Version))
+        if (!r.Ok) { MessageBox.Show("No se pudo consultar el panel: " + r.Error); return; }
+        if (string.IsNullOrWhiteSpace(r.Value!.Version))
         { MessageBox.Show("No hay ninguna versión publicada en el panel."); return; }
         // Equal or older published versions stop here, so CheckAsync is only reached when a newer
         // one exists.

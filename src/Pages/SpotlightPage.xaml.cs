@@ -64,6 +64,8 @@ public partial class SpotlightPage : Page
 
     private async void Ver_Click(object sender, RoutedEventArgs e)
     {
+        // Sin tarjetas (cargando, fallo o vitrina vacía) no hay nada que ver.
+        if (_cards.Count == 0) return;
         // _idx only moves through the modulo handlers, so it stays within the list once cards
         // load.
         var t = _cards[_idx].Target;

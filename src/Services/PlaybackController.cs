@@ -40,6 +40,8 @@ namespace RaidPlayer.Services
         private bool _retrying;
         private bool _softwareForced;
         private long _resumeMs;
+        // Sube con cada Open y Stop: un reintento que espera su back-off de una carga anterior no hace nada.
+        private int _carga;
 
         public PlaybackController()
         {
@@ -71,7 +73,7 @@ namespace RaidPlayer.Services
         /// <param name="startAtMs">Si el contingut ja tenia temps vist, des d'on continuar (VOD).</param>
         public void Open(string url, bool live, long startAtMs = 0)
         {
-            Url = url; IsLive = live; _resumeMs = startAtMs;
+            Url = url; IsLive = live; _resumeMs = startAtMs; _carga++;
             _tries = 0; _stuckTicks = 0; _lastTime = -1; _retrying = false;
             Load(startAtMs);
             _watchdog.Start();
@@ -102,8 +104,9 @@ namespace RaidPlayer.Services
             // failure right after opening, while Player.Time is still 0, then does not restart
             // from the beginning.
             long pos = IsLive ? 0 : Math.Max(_resumeMs, Player.Time);
-            int wait = _backoff[_tries++];
+            int wait = _backoff[_tries++], carga = _carga;
             if (wait > 0) await Task.Delay(wait);
+            if (carga != _carga) return;
             // On live, Position = 1 jumps to the live edge rather than replaying buffered content.
             // Exceptions are swallowed so the watchdog keeps running.
             try { Player.Stop(); Load(pos); if (IsLive) Player.Position = 1f; } catch { }
@@ -118,7 +121,8 @@ namespace RaidPlayer.Services
             long t = Player.Time;
             // One tick is 1 s. The time is stuck when it does not advance between ticks. The
             // message shows at 3 s and a reload happens at 5 s.
-            if (_lastTime >= 0 && t <= _lastTime) _stuckTicks++; else _stuckTicks = 0;
+            // When time moves again after the message was shown, the message is withdrawn.
+            if (_lastTime >= 0 && t <= _lastTime) _stuckTicks++; else { if (_stuckTicks >= 3) Recovering?.Invoke(false); _stuckTicks = 0; }
             _lastTime = t;
             if (_stuckTicks == 3) Recovering?.Invoke(true);
             if (_stuckTicks >= 5)
@@ -144,7 +148,7 @@ namespace RaidPlayer.Services
 
         public void Stop()
         {
-            _watchdog.Stop();
+            _watchdog.Stop(); _carga++;
             try { Player.Stop(); } catch { }
         }
 

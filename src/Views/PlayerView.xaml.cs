@@ -168,6 +168,8 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         // "series" plays as "episode". Any unrecognized type plays as "movie".
         string kind = item.Type switch { "live" => "live", "episode" => "episode", "series" => "episode", _ => "movie" };
         var r = await Repo.Play(kind, item.Id, item.Ext);
+        // A reply for an item that is no longer the current one (quick zapping) is dropped.
+        if (item != _actual) return;
         if (!r.Ok) { MostrarError(r.Error!); return; }
 
         // The key is kind and id, e.g. "movie:42". Live channels get no key, so nothing is saved
@@ -399,8 +401,9 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     void Play_Click(object sender, WpfRoutedEventArgs e) => AlternarPausa();
     void AlternarPausa()
     {
-        if (_pc.Player.IsPlaying) _pc.Player.Pause(); else _pc.Player.Play();
-        BtnPlay.Content = _pc.Player.IsPlaying ? "❚❚" : "▶";
+        bool sonaba = _pc.Player.IsPlaying;   // VLC cambia de estado después, no al volver
+        if (sonaba) _pc.Player.Pause(); else _pc.Player.Play();
+        BtnPlay.Content = sonaba ? "▶" : "❚❚";
     }
 
     void Back_Click(object sender, WpfRoutedEventArgs e) => Saltar(-15_000);
@@ -660,11 +663,13 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     {
         _tick.Stop(); _ocultar.Stop(); _zapDebounce.Stop();
         _osdFuera.Stop(); _raton.Stop(); _nextTimer?.Stop();
+        _actual = null;   // a play reply still on its way finds no current item and is dropped
         WpfMouse.OverrideCursor = null;
         // Saves only when the length is known, so a stream that never opened does not overwrite
         // the saved position.
+        // In the last 30 s the title counts as finished and its position is reset, as Tick and AlTerminar do.
         if (_clavePos is not null && _pc.Player.Length > 0)
-            Store.SetPosition(_clavePos, _pc.Player.Time / 1000);
+            Store.SetPosition(_clavePos, _pc.Player.Time < _pc.Player.Length - 30_000 ? _pc.Player.Time / 1000 : 0);
         // Detaches the player from the view before disposing the controller.
         Video.MediaPlayer = null;   // que VLC no pinte sobre la tarjeta/pantalla completa ya cerradas
         _pc.Dispose();

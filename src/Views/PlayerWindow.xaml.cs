@@ -96,6 +96,8 @@ public partial class PlayerWindow : Window
                  : item.Type == "series" ? "episode"
                  : "movie";
         var res = await Repo.Play(kind, item.Id, item.Ext);
+        // A reply for an item that is no longer the current one (quick zapping) is dropped.
+        if (item != _actual) return;
         if (!res.Ok) { MostrarError(res.Error); return; }
 
         _clavePos = _esVivo ? null : $"{kind}:{item.Id}";
@@ -132,7 +134,7 @@ public partial class PlayerWindow : Window
     {
         VivoPrograma.Text = "";
         var r = await Repo.Epg(id);
-        if (!r.Ok || r.Value.Epg.Count == 0) return;
+        if (!r.Ok || r.Value.Epg.Count == 0 || _actual?.Id != id) return;
         // El primer elemento es el programa actual.
         var ahora = r.Value.Epg[0];
         VivoPrograma.Text = string.IsNullOrWhiteSpace(ahora.Title) ? "" : ahora.Title;
@@ -267,9 +269,10 @@ public partial class PlayerWindow : Window
 
     private void AlternarPausa()
     {
-        if (_pc.Player.CanPause || _pc.Player.IsPlaying) _pc.Player.Pause();
+        bool sonaba = _pc.Player.IsPlaying;   // VLC cambia de estado después, no al volver
+        if (_pc.Player.CanPause || sonaba) _pc.Player.Pause();
         else _pc.Player.Play();
-        BtnPlay.Content = _pc.Player.IsPlaying ? "❚❚" : "▶";
+        BtnPlay.Content = sonaba ? "▶" : "❚❚";
     }
 
     private void Back_Click(object sender, RoutedEventArgs e) => Saltar(-15_000);
@@ -468,9 +471,11 @@ public partial class PlayerWindow : Window
     private void Salir()
     {
         _tick.Stop(); _ocultar.Stop(); _zapDebounce.Stop(); _nextTimer?.Stop();
+        _actual = null;   // a play reply still on its way finds no current item and is dropped
         Mouse.OverrideCursor = null;
+        // In the last 30 s the title counts as finished and its position is reset, as Tick and AlTerminar do.
         if (_clavePos != null && _pc.Player.Length > 0)
-            Store.SetPosition(_clavePos, _pc.Player.Time / 1000);
+            Store.SetPosition(_clavePos, _pc.Player.Time < _pc.Player.Length - 30_000 ? _pc.Player.Time / 1000 : 0);
         Video.MediaPlayer = null;               // el control no posee el objeto
         _pc.Dispose();
         Store.SaveSettings();
