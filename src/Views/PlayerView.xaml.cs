@@ -4,22 +4,14 @@ using RaidPlayer.Data;
 using RaidPlayer.Services;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WpfMouse = System.Windows.Input.Mouse;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfRoutedEventArgs = System.Windows.RoutedEventArgs;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using WpfKeyboard = System.Windows.Input.Keyboard;
-using WpfModifierKeys = System.Windows.Input.ModifierKeys;
-using WpfSize = System.Windows.Size;
 
 namespace RaidPlayer.Views;
 
-public partial class PlayerView : System.Windows.Controls.UserControl
+public partial class PlayerView : UserControl
 {
     public event Action? Cerrado;
     public event Action? PantallaCompleta;
@@ -247,7 +239,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     }
 
     // Entrada y salida suaves: opacidad y un pequeño desplazamiento que se apoya en el movimiento.
-    static void Animar(System.Windows.UIElement panel, System.Windows.Media.TranslateTransform mov,
+    static void Animar(UIElement panel, System.Windows.Media.TranslateTransform mov,
                        bool entrando, double desde = -24, double duracionMs = 220)
     {
         var dur = TimeSpan.FromMilliseconds(duracionMs);
@@ -318,7 +310,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
             && s > 2 && s < AppState.Branding.IntroWindow && AppState.Branding.IntroSkip > s;
         BtnSkip.Visibility = vale && Controles.Visibility == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
     }
-    void Skip_Click(object sender, WpfRoutedEventArgs e)
+    void Skip_Click(object sender, RoutedEventArgs e)
     {
         _skipUsado = true;
         BtnSkip.Visibility = Visibility.Collapsed;
@@ -350,13 +342,13 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         _nextTimer.Start();
     }
 
-    void CancelarNext_Click(object sender, WpfRoutedEventArgs e)
+    void CancelarNext_Click(object sender, RoutedEventArgs e)
     {
         _nextTimer?.Stop();
         _nextCancelado = true;
         NextCard.Visibility = Visibility.Collapsed;
     }
-    async void Siguiente_Click(object sender, WpfRoutedEventArgs e) => await Siguiente();
+    async void Siguiente_Click(object sender, RoutedEventArgs e) => await Siguiente();
 
     async Task Siguiente()
     {
@@ -391,14 +383,14 @@ public partial class PlayerView : System.Windows.Controls.UserControl
             Repo.ReportStreamError(_actual.Id, _actual.Type, motivo);
     }
 
-    async void Reintentar_Click(object sender, WpfRoutedEventArgs e)
+    async void Reintentar_Click(object sender, RoutedEventArgs e)
     {
         ErrorBox.Visibility = Visibility.Collapsed;
         if (_actual != null) await Cargar(_actual);
     }
 
     // --- Mandos -------------------------------------------------------------
-    void Play_Click(object sender, WpfRoutedEventArgs e) => AlternarPausa();
+    void Play_Click(object sender, RoutedEventArgs e) => AlternarPausa();
     void AlternarPausa()
     {
         bool sonaba = _pc.Player.IsPlaying;   // VLC cambia de estado después, no al volver
@@ -406,8 +398,8 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         BtnPlay.Content = sonaba ? "▶" : "❚❚";
     }
 
-    void Back_Click(object sender, WpfRoutedEventArgs e) => Saltar(-15_000);
-    void Fwd_Click(object sender, WpfRoutedEventArgs e) => Saltar(+15_000);
+    void Back_Click(object sender, RoutedEventArgs e) => Saltar(-15_000);
+    void Fwd_Click(object sender, RoutedEventArgs e) => Saltar(+15_000);
 
     void Saltar(long ms, bool absoluto = false)
     {
@@ -430,10 +422,10 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         _pc.Player.Time = Math.Max(0, objetivo);
     }
 
-    void Barra_Enter(object sender, WpfMouseEventArgs e) { Pista.Height = 7; Progreso.Height = 7; MostrarControles(); }
-    void Barra_Leave(object sender, WpfMouseEventArgs e) { if (_arrastrando) return; Pista.Height = 5; Progreso.Height = 5; }
+    void Barra_Enter(object sender, MouseEventArgs e) { Pista.Height = 7; Progreso.Height = 7; MostrarControles(); }
+    void Barra_Leave(object sender, MouseEventArgs e) { if (_arrastrando) return; Pista.Height = 5; Progreso.Height = 5; }
 
-    void Seek_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    void Seek_Down(object sender, MouseButtonEventArgs e)
     {
         _arrastrando = true;
         // Capturing the mouse keeps the drag and the release on the bar even when the pointer
@@ -442,7 +434,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         Seek_Move(sender, e);
         e.Handled = true;
     }
-    void Seek_Move(object sender, WpfMouseEventArgs e)
+    void Seek_Move(object sender, MouseEventArgs e)
     {
         if (!_arrastrando) return;
         double ancho = BarraVod.ActualWidth;
@@ -453,7 +445,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         if (_pc.Player.Length > 0)
             Tiempo.Text = $"{Fmt((long)(_pc.Player.Length * x / ancho))} / {Fmt(_pc.Player.Length)}";
     }
-    void Seek_Up(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    void Seek_Up(object sender, MouseButtonEventArgs e)
     {
         if (!_arrastrando) return;
         _arrastrando = false;
@@ -468,17 +460,17 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         e.Handled = true;
     }
 
-    void Volumen_Changed(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
+    void Volumen_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
         => _pc.SetVolume((int)e.NewValue);
 
-    void Pistas_Click(object sender, WpfRoutedEventArgs e)
+    void Pistas_Click(object sender, RoutedEventArgs e)
     {
-        var menu = new System.Windows.Controls.ContextMenu();
+        var menu = new ContextMenu();
 
         // Audio
         foreach (var pista in _pc.Player.AudioTrackDescription)
         {
-            var it = new System.Windows.Controls.MenuItem { Header = "Audio: " + pista.Name, IsChecked = pista.Id == _pc.Player.AudioTrack };
+            var it = new MenuItem { Header = "Audio: " + pista.Name, IsChecked = pista.Id == _pc.Player.AudioTrack };
             // Copies the id into a local so each menu item captures its own track.
             int id = pista.Id;
             it.Click += (_, _) => _pc.Player.SetAudioTrack(id);
@@ -486,22 +478,22 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         }
         // Subtítulos
         if (_pc.Player.SpuDescription.Length > 0)
-            menu.Items.Add(new System.Windows.Controls.Separator());
+            menu.Items.Add(new Separator());
         foreach (var pista in _pc.Player.SpuDescription)
         {
-            var it = new System.Windows.Controls.MenuItem { Header = "Subtítulos: " + pista.Name, IsChecked = pista.Id == _pc.Player.Spu };
+            var it = new MenuItem { Header = "Subtítulos: " + pista.Name, IsChecked = pista.Id == _pc.Player.Spu };
             int id = pista.Id;
             it.Click += (_, _) => _pc.Player.SetSpu(id);
             menu.Items.Add(it);
         }
         if (menu.Items.Count == 0)
-            menu.Items.Add(new System.Windows.Controls.MenuItem { Header = "Este título no trae pistas", IsEnabled = false });
+            menu.Items.Add(new MenuItem { Header = "Este título no trae pistas", IsEnabled = false });
 
         menu.PlacementTarget = BtnPistas;
         menu.IsOpen = true;
     }
 
-    void Lista_Click(object sender, WpfRoutedEventArgs e)
+    void Lista_Click(object sender, RoutedEventArgs e)
     {
         if (PanelLista.Visibility != Visibility.Visible)
         {
@@ -519,7 +511,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     }
 
     // Con el panel abierto, la rueda lo recorre sin levantar la mano del puntero.
-    void Lista_Wheel(object sender, WpfMouseWheelEventArgs e)
+    void Lista_Wheel(object sender, MouseWheelEventArgs e)
     {
         if (!_esVivo) return;
         Zap(e.Delta > 0 ? -1 : +1);
@@ -527,7 +519,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     }
 
     // Elegir un canal en la lista lo sintoniza tras una breve espera.
-    void ListaCanales_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    void ListaCanales_Changed(object sender, SelectionChangedEventArgs e)
     {
         // Ignores no selection (-1) and the current index. Zap sets _indice before SelectedIndex,
         // so its selection change returns here and tuning goes through the same debounce timer
@@ -545,7 +537,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         await Cargar(_lista[_indice]);
     }
 
-    void Mini_Click(object sender, WpfRoutedEventArgs e)
+    void Mini_Click(object sender, RoutedEventArgs e)
     {
         // URL, mode and time are read before closing, so the mini player continues the same
         // stream.
@@ -553,25 +545,25 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         Cerrar();
     }
 
-    void Full_Click(object sender, WpfRoutedEventArgs e) => PantallaCompleta?.Invoke();
-    void Cerrar_Click(object sender, WpfRoutedEventArgs e) => Cerrar();
+    void Full_Click(object sender, RoutedEventArgs e) => PantallaCompleta?.Invoke();
+    void Cerrar_Click(object sender, RoutedEventArgs e) => Cerrar();
     void Cerrar() => Cerrado?.Invoke();
 
-    void Capa_MouseMove(object sender, WpfMouseEventArgs e) => MostrarControles();
+    void Capa_MouseMove(object sender, MouseEventArgs e) => MostrarControles();
 
-    void Capa_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    void Capa_Down(object sender, MouseButtonEventArgs e)
     {
         Focus();   // que las teclas del mando lleguen aquí
         if (e.ClickCount == 2) PantallaCompleta?.Invoke();
     }
-    void Capa_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    void Capa_Click(object sender, MouseButtonEventArgs e)
     {
         // Un clic en el vídeo pausa / reanuda en el VOD. En directo no pausa.
         if (!_esVivo && Controles.Visibility == Visibility.Visible) AlternarPausa();
         MostrarControles();
     }
 
-    void Capa_Wheel(object sender, WpfMouseWheelEventArgs e)
+    void Capa_Wheel(object sender, MouseWheelEventArgs e)
     {
         Volumen.Value = Math.Clamp(Volumen.Value + (e.Delta > 0 ? 5 : -5), 0, 100);
         MostrarControles();
@@ -581,7 +573,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     {
         Controles.Visibility = Visibility.Visible;
         BarraSuperior.Visibility = Visibility.Visible;
-        WpfMouse.OverrideCursor = null;
+        Mouse.OverrideCursor = null;
         _ocultar.Stop();
         _ocultar.Start();
     }
@@ -604,38 +596,38 @@ public partial class PlayerView : System.Windows.Controls.UserControl
     }
 
     // --- Teclas del mando (también del teclado) -----------------------------
-    public async Task<bool> Teclas(WpfKeyEventArgs e)
+    public async Task<bool> Teclas(KeyEventArgs e)
     {
         MostrarControles();
-        bool ctrl = WpfKeyboard.Modifiers.HasFlag(WpfModifierKeys.Control);
+        bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         switch (e.Key)
         {
-            case System.Windows.Input.Key.Space:
+            case Key.Space:
                 AlternarPausa();
                 return true;
-            case System.Windows.Input.Key.F:
+            case Key.F:
                 PantallaCompleta?.Invoke();
                 return true;
-            case System.Windows.Input.Key.Escape:
+            case Key.Escape:
                 Cerrar(); return true;
-            case System.Windows.Input.Key.Left:
+            case Key.Left:
                 Saltar(-10_000);
                 return true;
-            case System.Windows.Input.Key.Right:
+            case Key.Right:
                 Saltar(+10_000);
                 return true;
-            case System.Windows.Input.Key.Up:
+            case Key.Up:
                 // On live, Up moves to the previous channel and Down to the next. On VOD, they
                 // change the volume in steps of 5.
                 if (_esVivo) Zap(-1); else Volumen.Value = Math.Min(100, Volumen.Value + 5);
                 return true;
-            case System.Windows.Input.Key.Down:
+            case Key.Down:
                 if (_esVivo) Zap(+1); else Volumen.Value = Math.Max(0, Volumen.Value - 5);
                 return true;
-            case System.Windows.Input.Key.N:
+            case Key.N:
                 if (HaySiguiente()) { await Siguiente(); return true; }
                 break;
-            case System.Windows.Input.Key.D:
+            case Key.D:
                 if (ctrl) { Mini_Click(null!, null!); return true; }
                 break;
         }
@@ -664,7 +656,7 @@ public partial class PlayerView : System.Windows.Controls.UserControl
         _tick.Stop(); _ocultar.Stop(); _zapDebounce.Stop();
         _osdFuera.Stop(); _raton.Stop(); _nextTimer?.Stop();
         _actual = null;   // a play reply still on its way finds no current item and is dropped
-        WpfMouse.OverrideCursor = null;
+        Mouse.OverrideCursor = null;
         // Saves only when the length is known, so a stream that never opened does not overwrite
         // the saved position.
         // In the last 30 s the title counts as finished and its position is reset, as Tick and AlTerminar do.
