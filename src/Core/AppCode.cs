@@ -17,7 +17,7 @@ public static class AppCode
     public static string LastError { get; private set; } = "";
 
     private static byte[] Key
-        => System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(CodeKey));
+        => SHA256.HashData(Encoding.UTF8.GetBytes(CodeKey));
 
     /// <summary>Descifra un valor de TenantCodeEnc. Devuelve cadena vacía si falla (y deja el motivo
     /// en LastError, para mostrarlo: así se diagnostica por qué la app no arranca).</summary>

@@ -18,7 +18,7 @@ public static class Pic
     /// A single shared client with a 20-second timeout; a timeout throws, and LoadAsync marks the
     /// URL as failed.
     /// </summary>
-    private static readonly System.Net.Http.HttpClient Http = new(new System.Net.Http.HttpClientHandler
+    private static readonly HttpClient Http = new(new HttpClientHandler
     {
         AutomaticDecompression = System.Net.DecompressionMethods.All,
     }) { Timeout = TimeSpan.FromSeconds(20) };

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using LibVLCSharp.WPF;
 using RaidPlayer.Data;
 using RaidPlayer.Services;
@@ -34,15 +35,15 @@ namespace RaidPlayer.Pages
             for (int i = 0; i < 4; i++)
             {
                 var video = new VideoView();
-                var etiqueta = new TextBlock { Text = "Cuadro " + (i + 1), FontSize = 11, Margin = new Thickness(10), VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Left, Foreground = System.Windows.Media.Brushes.White };
-                var audio = new Border { Background = (System.Windows.Media.Brush)FindResource("AccentBrush"), CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(10), VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Right, Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed, Child = new TextBlock { Text = "AUDIO", FontSize = 10, FontWeight = FontWeights.Bold, Foreground = (System.Windows.Media.Brush)FindResource("OnAccentBrush") } };
-                var cuadro = new Grid { Background = System.Windows.Media.Brushes.Black };
+                var etiqueta = new TextBlock { Text = "Cuadro " + (i + 1), FontSize = 11, Margin = new Thickness(10), VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Left, Foreground = Brushes.White };
+                var audio = new Border { Background = (Brush)FindResource("AccentBrush"), CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(10), VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Right, Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed, Child = new TextBlock { Text = "AUDIO", FontSize = 10, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("OnAccentBrush") } };
+                var cuadro = new Grid { Background = Brushes.Black };
                 cuadro.Children.Add(video);
                 cuadro.Children.Add(etiqueta);
                 cuadro.Children.Add(audio);
 
                 // Clic sobre el marco: activa el cuadro. Rueda: ajusta su volumen.
-                var marco = new Border { Margin = new Thickness(4), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(i == 0 ? 2 : 1), BorderBrush = i == 0 ? (System.Windows.Media.Brush)FindResource("AccentBrush") : (System.Windows.Media.Brush)FindResource("StrokeBrush"), ClipToBounds = true, Child = cuadro };
+                var marco = new Border { Margin = new Thickness(4), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(i == 0 ? 2 : 1), BorderBrush = i == 0 ? (Brush)FindResource("AccentBrush") : (Brush)FindResource("StrokeBrush"), ClipToBounds = true, Child = cuadro };
                 // Copy of the loop index: the handlers run later and need the value of this pass,
                 // not the final one.
                 int indice = i;
@@ -89,7 +90,7 @@ namespace RaidPlayer.Pages
                 var c = _celdas[n];
                 bool isOn = n == i;
                 c.Marco.BorderThickness = new Thickness(isOn ? 2 : 1);
-                c.Marco.BorderBrush = isOn ? (System.Windows.Media.Brush)FindResource("AccentBrush") : (System.Windows.Media.Brush)FindResource("StrokeBrush");
+                c.Marco.BorderBrush = isOn ? (Brush)FindResource("AccentBrush") : (Brush)FindResource("StrokeBrush");
                 c.Sonido.Visibility = isOn ? Visibility.Visible : Visibility.Collapsed;
                 if (c.Pc != null) c.Pc.Player.Mute = !isOn;
             }

@@ -49,15 +49,15 @@ namespace RaidPlayer.Pages
             // Cancelling the previous source only marks it; the request it started still
             // completes, and its result is then discarded by the check after the await.
             _cts?.Cancel();
-            _cts = new System.Threading.CancellationTokenSource();
+            _cts = new CancellationTokenSource();
             var token = _cts.Token;
             Estado.Text = "Buscando…";
-            Spinner.Visibility = System.Windows.Visibility.Visible;
+            Spinner.Visibility = Visibility.Visible;
             var r = await Repo.Search(q, "all");
             // A newer search has started: this result is dropped and the spinner and status belong
             // to the newer one.
             if (token.IsCancellationRequested) return;
-            Spinner.Visibility = System.Windows.Visibility.Collapsed;
+            Spinner.Visibility = Visibility.Collapsed;
             if (!r.Ok)
             {
                 Estado.Text = "No se pudo buscar: " + r.Error;
@@ -80,7 +80,7 @@ namespace RaidPlayer.Pages
 
         /// <summary>Carrusel de canales: reproduce el elegido con todos los canales
         /// encontrados como lista de reproducción.</summary>
-        private async void Canal_Click(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private async void Canal_Click(object sender, SelectionChangedEventArgs e)
         {
             if (Canales.SelectedItem is not Item it) return;
             // The carousel's own list becomes the play queue; if the source is not a List, the
@@ -93,7 +93,7 @@ namespace RaidPlayer.Pages
         }
 
         /// <summary>Películas y series abren su página de detalle.</summary>
-        private void Vod_Click(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void Vod_Click(object sender, SelectionChangedEventArgs e)
         {
             if (Vod.SelectedItem is not Item it) return;
             // Cleared for the same reason as in Canal_Click, so the same title can be opened
