@@ -62,8 +62,7 @@ public static class Pic
         target.Source = null;
         Pedidas.AddOrUpdate(target, url ?? "");
         if (string.IsNullOrWhiteSpace(url)) return;
-        var requested = url;
-        _ = Cargar(target, requested, decodeWidth);
+        _ = Cargar(target, url, decodeWidth);
     }
 
     private static async Task Cargar(Image target, string url, int decodeWidth)

@@ -376,8 +376,7 @@ public partial class PlayerWindow : Window
 
     private void Mini_Click(object sender, RoutedEventArgs e)
     {
-        string url = _pc.Url; long pos = _pc.Player.Time; string titulo = TituloActual.Text;
-        MainWindow.Current?.AnclarMini(url, _esVivo, titulo, pos);
+        MainWindow.Current?.AnclarMini(_pc.Url, _esVivo, TituloActual.Text, _pc.Player.Time);
         Close();
     }
 
