@@ -22,7 +22,7 @@ public class ApiClient
         // every request, including slow panel replies.
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(40) };
         _http.DefaultRequestHeaders.Add("User-Agent", AppConfig.UserAgent);
-        _http.DefaultRequestHeaders.Add("X-App-Platform", "windows");
+        _http.DefaultRequestHeaders.Add("X-App-Platform", AppConfig.Platform);
     }
 
     private string Url(string path, IDictionary<string, string>? query = null)

@@ -47,7 +47,7 @@ public static class Repo
         device_name = $"{Environment.MachineName}-{Environment.UserName}",
         device_info = "Windows " + Environment.OSVersion.Version,
         app_version = RaidPlayer.Core.AppConfig.Version,
-        platform = "windows",
+        platform = RaidPlayer.Core.AppConfig.Platform,
     });
 
     // ----- Listados -----
