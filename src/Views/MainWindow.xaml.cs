@@ -29,12 +29,11 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         Current = this;
-        Loaded += async (_, _) => await Arrancar();
+        Loaded += async (_, _) => { Store.Load(); await Arrancar(); };
     }
 
     private async Task Arrancar()
     {
-        Store.Load();
         var error = await AppState.Refresh();
         MarcarPanel(error == null, error);
         Theme.Apply();
