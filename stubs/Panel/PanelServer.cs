@@ -73,7 +73,9 @@ public static class PanelServer
         readonly ConcurrentDictionary<string, (Tenant Tenant, Account User)> _tokens = new();
         readonly ConcurrentDictionary<string, string> _ownPins = new();
 
-        string? OwnPin(Tenant t, Account u) => _ownPins.TryGetValue(t.Code + "/" + u.Username, out var p) ? p : null;
+        static string PinKey(Tenant t, Account u) => t.Code + "/" + u.Username;
+
+        string? OwnPin(Tenant t, Account u) => _ownPins.TryGetValue(PinKey(t, u), out var p) ? p : null;
 
         JsonObject Branding(Tenant t, Account? u)
         {
@@ -242,9 +244,9 @@ public static class PanelServer
                 var b = await Body(c);
                 string pin = Str(b, "pin"), own = OwnPin(t, u) ?? "";
                 if (own != "" && Str(b, "actual") != own) return Refuse(403, "El PIN actual no es correcto.");
-                if (pin == "") _ownPins.TryRemove(t.Code + "/" + u.Username, out _);
+                if (pin == "") _ownPins.TryRemove(PinKey(t, u), out _);
                 else if (pin.Length is < 4 or > 8 || !pin.All(char.IsAsciiDigit)) return Refuse(400, "El PIN debe tener de 4 a 8 dígitos.");
-                else _ownPins[t.Code + "/" + u.Username] = pin;
+                else _ownPins[PinKey(t, u)] = pin;
                 return PinState(t, u);
             }));
 
